@@ -17,8 +17,8 @@ public sealed class PlaceholderProblemAnalyzer : IProblemAnalyzer
             "Unknown — diagnostic placeholder",
             "Unknown — replication required",
             "Unknown — timing required",
-            VarianceTypeSimilarity: null,
-            DataQualityScore: 0.25));
+            ObjectiveCorrelation: null,
+            Confidence: 0.25));
     }
 }
 /// <summary>Compatibility-based ranking without performance claims or a network dependency.</summary>

@@ -104,7 +104,7 @@ public static class StudyValidation
         if (!Enum.IsDefined(completion.Action)) throw new ArgumentException("Choose a valid completion action.");
         // Closing Rhino or shutting down is allowed only when copies are saved first, so results
         // are not lost.
-        if (completion.Action is CompletionAction.CloseRhino or CompletionAction.Shutdown && !completion.SaveModels)
+        if (completion.Action is CompletionAction.CloseRhino or CompletionAction.ShutdownWindows && !completion.SaveModels)
             throw new ArgumentException("Saving Rhino and Grasshopper copies is required before closing Rhino or shutting down Windows.");
     }
 

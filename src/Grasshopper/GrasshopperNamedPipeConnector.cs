@@ -52,7 +52,7 @@ public sealed class GrasshopperNamedPipeConnector(
     {
         using var timeoutSource = CancellationTokenSource.CreateLinkedTokenSource(token);
         timeoutSource.CancelAfter(timeout);
-        await using var client = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
+        using var client = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
         // Connecting gets its own shorter budget linked to the overall one, so a missing host
         // fails within the connect timeout even when the overall budget is infinite.
         using var connectBudget = CancellationTokenSource.CreateLinkedTokenSource(timeoutSource.Token);
@@ -79,7 +79,7 @@ public sealed class GrasshopperNamedPipeConnector(
     {
         using var timeoutSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         timeoutSource.CancelAfter(timeout);
-        await using var client = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
+        using var client = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
         // Unlike the study path, connecting here draws on the whole request budget, so schema and
         // heartbeat calls share the connect timeout between connecting and the round trip.
         await client.ConnectAsync(timeoutSource.Token);
