@@ -48,21 +48,10 @@ internal static class CommunityAppearance
         Color panel = color("EDF4FA", "171F29"), button = color("F8FBFC", "202D3D");
         Color accent = color("345F85", "99BFDC"), ink = color("15243D", "ECF3FC");
         Color line = color("BCD1D6", "42566D"), muted = color("577087", "A0B3C9");
-        rounded(new RectangleF(bounds.Left + 1.5f, bounds.Top + 1.5f,
-            bounds.Width - 3f, bounds.Height - 3f), panel, accent,
-            11f, selected ? 2.5f : 1.7f);
-        RectangleF logoBounds = new(bounds.Left + 16f, bounds.Top + 19f, 25f, 25f);
-        if (brandLogo is not null) graphics.DrawImage(brandLogo, logoBounds);
-        using Font small = new("Consolas", 10f, FontStyle.Bold, GraphicsUnit.Point);
-        using Font header = new("Consolas", 6.5f, FontStyle.Bold, GraphicsUnit.Point);
+        Frame(graphics, bounds, dark, selected, "AltaVex HUB", brandLogo);
         using Font text = new("Consolas", 8.5f, FontStyle.Regular, GraphicsUnit.Point);
         using SolidBrush inkBrush = new(ink);
         using SolidBrush mutedBrush = new(muted);
-        graphics.DrawString("TELRETEC", header, mutedBrush, bounds.Left + 53, bounds.Top + 14);
-        graphics.DrawString("AltaVex HUB", small, inkBrush, bounds.Left + 53, bounds.Top + 31);
-        using Pen divider = new(line, 1);
-        graphics.DrawLine(divider, bounds.Left + 13, bounds.Top + 59,
-            bounds.Right - 13, bounds.Top + 59);
         // The third label swaps while a check runs, so the tile shows progress without a separate
         // indicator.
         string[] labels = ["Join Community", "Learn AltaVex",
@@ -112,6 +101,37 @@ internal static class CommunityAppearance
         }
         // Restores smoothing and any other graphics settings changed above.
         graphics.Restore(state);
+    }
+
+    /// <summary>
+    /// The tile frame shared by the help tiles: the rounded panel, the logo, the TELRETEC caption
+    /// over the title, and the divider above the buttons.
+    /// </summary>
+    internal static void Frame(Graphics graphics, RectangleF bounds, bool dark, bool selected, string title, Image? brandLogo)
+    {
+        Color color(string light, string night) =>
+            ColorTranslator.FromHtml("#" + (dark ? night : light));
+        Color panel = color("EDF4FA", "171F29"), accent = color("345F85", "99BFDC");
+        Color ink = color("15243D", "ECF3FC"), line = color("BCD1D6", "42566D"), muted = color("577087", "A0B3C9");
+        using (GraphicsPath path = CustomVariableAppearance.Rounded(new RectangleF(bounds.Left + 1.5f, bounds.Top + 1.5f,
+            bounds.Width - 3f, bounds.Height - 3f), 11f))
+        using (SolidBrush brush = new(panel))
+        using (Pen pen = new(accent, selected ? 2.5f : 1.7f))
+        {
+            graphics.FillPath(brush, path);
+            graphics.DrawPath(pen, path);
+        }
+        RectangleF logoBounds = new(bounds.Left + 16f, bounds.Top + 19f, 25f, 25f);
+        if (brandLogo is not null) graphics.DrawImage(brandLogo, logoBounds);
+        using Font small = new("Consolas", 10f, FontStyle.Bold, GraphicsUnit.Point);
+        using Font header = new("Consolas", 6.5f, FontStyle.Bold, GraphicsUnit.Point);
+        using SolidBrush inkBrush = new(ink);
+        using SolidBrush mutedBrush = new(muted);
+        graphics.DrawString("TELRETEC", header, mutedBrush, bounds.Left + 53, bounds.Top + 14);
+        graphics.DrawString(title, small, inkBrush, bounds.Left + 53, bounds.Top + 31);
+        using Pen divider = new(line, 1);
+        graphics.DrawLine(divider, bounds.Left + 13, bounds.Top + 59,
+            bounds.Right - 13, bounds.Top + 59);
     }
 }
 

@@ -21,6 +21,8 @@ internal sealed partial class CustomVariableAttributes : GH_ComponentAttributes
     /// </summary>
     bool _dragging, _selectionUndoRecorded;
 
+    public CustomVariableAttributes(CustomVariableComponent owner) : base(owner) => _component = owner;
+
     protected override void Layout()
     {
         base.Layout();

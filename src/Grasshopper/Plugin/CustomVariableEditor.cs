@@ -308,6 +308,21 @@ internal static class DesktopLauncher
 				return;
 			}
 		}
+		Start(configuredPath, "");
+	}
+
+	/// <summary>
+	/// Starts the desktop app on the analysis of a saved study folder, from the registered or
+	/// portable installation.
+	/// </summary>
+	public static void OpenAnalysis(string folder)
+	{
+		if (!OperatingSystem.IsWindows()) throw new PlatformNotSupportedException("This study release supports Windows.");
+		Start(DesktopInstallation.RegisteredPath, "\"" + folder + "\"");
+	}
+
+	private static void Start(string configuredPath, string arguments)
+	{
 		var pluginAssemblyPath = global::Grasshopper.Instances.ComponentServer.FindAssemblyByObject(new Guid("DB1F4918-293B-4D27-B35F-09AE7AF67112"))?.Location;
 		// If the component assembly cannot be found, this add-in's own assembly location is used
 		// as the base for resolving the path.
@@ -318,7 +333,7 @@ internal static class DesktopLauncher
 		if (!File.Exists(resolved)) throw new FileNotFoundException("Copy the entire AltaVex folder, including Desktop, next to the GHA; or set App Path to the executable.", resolved);
 		// Shell execute starts the executable as an independent process instead of a child with
 		// redirected streams.
-		System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(resolved) { UseShellExecute = true });
+		System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(resolved, arguments) { UseShellExecute = true });
 	}
 }
 #pragma warning restore WFO3000

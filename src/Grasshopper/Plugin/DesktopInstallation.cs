@@ -12,6 +12,8 @@ internal static class DesktopInstallation
     internal static string Root => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "AltaVex");
     internal static string RegisteredPath => ReadPath(Root);
+    internal static string AppFolder => Path.Combine(Root, "App");
+    internal static string SamplesFolder => Path.Combine(Root, "Samples");
 
     /// <summary>
     /// Returns an empty string when the registration is missing, unreadable, malformed, or points

@@ -111,18 +111,18 @@ internal sealed class DocumentRuntime : IDisposable
             variables,
             responses,
             new ConnectorCapabilities(
-                Package: false,
-                HeadlessDocument: false,
-                Cancellation: false,
-                GeometryMetrics: true,
-                ParallelSessions: false));
+                SupportsCancellation: false,
+                SupportsProgress: false,
+                SupportsParallelEvaluation: false,
+                SupportsLivePreview: true,
+                SupportsBatchEvaluation: false));
     }
 
     public ConnectorHeartbeatMessage Heartbeat() => new(
         WorkerId,
         Environment.OSVersion.Platform.ToString(),
         DateTimeOffset.UtcNow,
-        Idle: _activeRequest is null);
+        Ready: _activeRequest is null);
 
     public async Task<EvaluationResultMessage> EvaluateAsync(EvaluateCandidateMessage request, CancellationToken cancellationToken)
     {
@@ -143,9 +143,12 @@ internal sealed class DocumentRuntime : IDisposable
             _completion = new TaskCompletionSource<EvaluationResultMessage>(
                 TaskCreationOptions.RunContinuationsAsynchronously);
             using var registration = cancellationToken.Register(() => _completion.TrySetCanceled(cancellationToken));
-            // The empty callback only asks for a new solution; the result arrives later through
-            // OnSolutionEnd.
-            _document.ScheduleSolution(1, _ => { });
+            // The callback expires the decision variables, so the new solution reads the candidate
+            // through them; the result arrives later through OnSolutionEnd.
+            _document.ScheduleSolution(1, document =>
+            {
+                foreach (var variable in document.Objects.OfType<VariableDefinitionComponent>()) variable.ExpireSolution(false);
+            });
             return await _completion.Task;
         }
         finally
@@ -200,7 +203,7 @@ internal sealed class DocumentRuntime : IDisposable
             .ToArray();
         // A single missing response fails the whole candidate, and the message lists the missing
         // keys.
-        var status = uncaptured.Length == 0 ? EvaluationStatus.Succeeded : EvaluationStatus.Failed;
+        var status = uncaptured.Length == 0 ? EvaluationStatus.Completed : EvaluationStatus.Failed;
         var message = uncaptured.Length == 0 ? null : "No value was captured for: " + string.Join(", ", uncaptured) + ".";
 
         _completion.TrySetResult(new EvaluationResultMessage(

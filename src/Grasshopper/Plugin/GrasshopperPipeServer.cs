@@ -29,41 +29,47 @@ internal sealed class GrasshopperPipeServer : IDisposable
 
     private async Task ListenAsync()
     {
+        NamedPipeServerStream? server = null;
         while (!_shutdown.IsCancellationRequested)
         {
             try
             {
                 // The pipe name is fixed rather than per document and allows only one instance, so
                 // a second document's server cannot create the pipe while one is listening.
-                var server = new NamedPipeServerStream(
+                server ??= new NamedPipeServerStream(
                     "telretec.altavex.grasshopper.v1",
                     PipeDirection.InOut,
                     maxNumberOfServerInstances: 1,
                     PipeTransmissionMode.Byte,
                     PipeOptions.Asynchronous);
-                // Each connection carries exactly one request and one response; the stream is
-                // disposed before the next instance is created.
-                await using (server)
+                // Each connection carries exactly one request and one response. The instance then
+                // disconnects and waits again, so a client connecting meanwhile is queued, not
+                // dropped, where pipes are local sockets.
+                await server.WaitForConnectionAsync(_shutdown.Token);
+                try
                 {
-                    await server.WaitForConnectionAsync(_shutdown.Token);
                     var request = await PipeJson.ReadAsync<ConnectorPipeRequest>(server, _shutdown.Token);
                     // Evaluations wait on the shutdown token only, so a client that disconnects
                     // does not cancel a running solve.
                     var response = await HandleAsync(request, _shutdown.Token);
                     await PipeJson.WriteAsync(server, response, _shutdown.Token);
                 }
+                finally { server.Disconnect(); }
             }
             catch (OperationCanceledException) when (_shutdown.IsCancellationRequested)
             {
             }
             catch (IOException)
             {
+                server?.Dispose();
+                server = null;
             }
             catch (Exception)
             {
                 // A malformed local connection must not terminate the listener.
             }
         }
+        server?.Dispose();
     }
 
     private async Task<ConnectorPipeResponse> HandleAsync(ConnectorPipeRequest request, CancellationToken cancellationToken)
@@ -106,7 +112,7 @@ internal sealed class GrasshopperPipeServer : IDisposable
             }
             if (request.Operation.Equals("heartbeat", StringComparison.OrdinalIgnoreCase))
             {
-                return new(request.RequestId, true, Error: null, Schema: null, Evaluation: null, _runtime.Heartbeat(), null, null, null);
+                return new(request.RequestId, true, Error: null, Schema: null, EvaluationResult: null, _runtime.Heartbeat(), null, null, null);
             }
             if (request.Operation.Equals("schema", StringComparison.OrdinalIgnoreCase))
             {

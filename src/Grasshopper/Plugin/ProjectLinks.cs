@@ -1,4 +1,3 @@
-using Telretec.AltaVex.Operations;
 using Telretec.AltaVex.Protocol;
 using Grasshopper;
 using System.Text.Json;
@@ -14,6 +13,10 @@ internal static class ProjectLinks
     private static string PathFor(Guid component, string document) =>
         Path.Combine(DesktopInstallation.Root, "projects",
             Application.StudyCompatibility.Hash(component.ToString("N") + "\n" + document) + ".json");
+
+    /// <summary>The saved studies that the project links point at.</summary>
+    internal static IReadOnlyList<Application.SavedStudyInfo> List() =>
+        Application.SavedStudyCatalog.ListRegistered(Path.Combine(DesktopInstallation.Root, "projects"));
 
     internal static StudyProjectLink Read(Guid component, string document)
     {

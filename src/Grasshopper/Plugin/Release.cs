@@ -3,7 +3,11 @@ using System.Text.Json;
 
 namespace Telretec.AltaVex.Grasshopper.Plugin;
 
-internal sealed record DesktopRelease(Version Version, string Page, string Package, string Checksum);
+/// <summary>
+/// A published desktop release; Notes and BuildId are optional, and BuildId tells two builds of one
+/// version apart.
+/// </summary>
+internal sealed record DesktopRelease(Version Version, string Page, string Package, string Checksum, string Notes = "", string? BuildId = null);
 
 internal static class ReleaseService
 {
@@ -67,6 +71,44 @@ internal static class ReleaseService
             Find(PackageName),
             Find(PackageName + ".sha256"));
     }
+    /// <summary>
+    /// The file version of an installed executable, or null when it has none.
+    /// </summary>
+    internal static Version? InstalledVersion(string executable) =>
+        Version.TryParse(System.Diagnostics.FileVersionInfo.GetVersionInfo(executable).FileVersion, out var version) ? version : null;
+
+    /// <summary>
+    /// The build id of an installed executable, taken from its product version.
+    /// </summary>
+    internal static string? InstalledBuildId(string executable) =>
+        BuildId(System.Diagnostics.FileVersionInfo.GetVersionInfo(executable).ProductVersion);
+
+    /// <summary>
+    /// The build metadata after '+' in an informational version, such as "abc123" in "0.1.0+abc123".
+    /// </summary>
+    internal static string? BuildId(string? informationalVersion)
+    {
+        int plus = informationalVersion?.IndexOf('+') ?? -1;
+        return plus < 0 || plus == informationalVersion!.Length - 1 ? null : informationalVersion[(plus + 1)..];
+    }
+
+    /// <summary>
+    /// Undefined build and revision parts count as zero, so 1.2 equals 1.2.0.0.
+    /// </summary>
+    internal static Version Normalize(Version version) =>
+        new(version.Major, version.Minor, Math.Max(0, version.Build), Math.Max(0, version.Revision));
+
+    /// <summary>
+    /// Whether a version is newer than the release; of one version, a build other than the
+    /// release's counts as newer when both builds are known.
+    /// </summary>
+    internal static bool IsNewer(Version? version, string? buildId, DesktopRelease release)
+    {
+        if (version is null) return false;
+        int order = Normalize(version).CompareTo(Normalize(release.Version));
+        return order > 0 || order == 0 && buildId is not null && release.BuildId is not null && buildId != release.BuildId;
+    }
+
     static string Verify(string url, string prefix)
     {
         var uri = Https(url);

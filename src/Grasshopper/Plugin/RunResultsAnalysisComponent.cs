@@ -145,6 +145,8 @@ internal sealed partial class RunResultsAnalysisAttributes : global::Grasshopper
     private bool _captured;
     private bool _pressed;
 
+    public RunResultsAnalysisAttributes(RunResultsAnalysisComponent owner) : base(owner) => ui = owner;
+
     /// <summary>
     /// Adds a 28-unit strip under the standard layout for a 22-high button inset by 4 on each side.
     /// </summary>

@@ -73,7 +73,7 @@ sealed class SampleBrowser(GH_Component owner, Action<string, bool> notice, Func
  internal void AppendMenu(ToolStripDropDown menu)
  {
   _=menu.Items.Add(new ToolStripSeparator());
-  menu.Items.Add("Choose personal samples folder...").Click+=(_,_)=>{using FolderBrowserDialog dialog=new(){Description="Choose a folder containing .gh or .ghx samples",UseDescriptionForTitle=true};
+  menu.Items.Add("Choose personal samples folder...").Click+=(_,_)=>{using FolderBrowserDialog dialog=new(){Description="Choose a folder containing .gh or .ghx samples"};
    // The undo event is recorded before the override changes, so undo restores the previous folder.
    if(dialog.ShowDialog(Instances.DocumentEditor)!=DialogResult.OK)return;uj.RecordUndoEvent("Samples folder");FolderOverride=dialog.SelectedPath;Collapse();uk("Personal samples folder selected.",false);};
   var official=new ToolStripMenuItem("Use official samples"){Checked=FolderOverride.Length==0};

@@ -150,3 +150,15 @@ internal static class SampleLibrary
 
     private sealed record Catalog(string Version, string[] Files, string ContentHash = "");
 }
+
+internal sealed record SampleFile(string Name, string Path);
+
+/// <summary>
+/// Samples that the desktop program downloaded into a folder, recorded in its remote catalog.
+/// </summary>
+internal static class RemoteSampleLibrary
+{
+    internal const string CatalogFile = ".remote-catalog.json";
+
+    internal static bool HasCatalog(string folder) => File.Exists(Path.Combine(folder, CatalogFile));
+}

@@ -13,6 +13,8 @@ internal sealed partial class ScreenshotAttributes : GH_ComponentAttributes
     private RectangleF _button;
     private bool _captured, _pressed;
 
+    public ScreenshotAttributes(ScreenshotComponent owner) : base(owner) => this.owner = owner;
+
     protected override void Layout()
     {
         base.Layout();

@@ -2,7 +2,6 @@ using Grasshopper;
 using Grasshopper.GUI.Canvas;
 using Grasshopper.Kernel;
 using Telretec.AltaVex.Application;
-using Telretec.AltaVex.Operations;
 using Telretec.AltaVex.Protocol;
 using Rhino;
 using Rhino.Display;

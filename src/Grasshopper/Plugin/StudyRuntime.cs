@@ -195,6 +195,10 @@ internal sealed class StudyRuntime
     }
 
     public string State => _fingerprint is null ? "Ready" : "Running";
+    /// <summary>
+    /// The study's support log; it writes into the linked study folder once the connector sets it.
+    /// </summary>
+    public SupportLog Log { get; } = new();
     public void Remove(Guid id) { _variables.Remove(id); _outputs.Remove(id); _shapes.Remove(id); }
 
     public void Register(GH_Component c, GH_NumberSlider s, StudyVariable v) => _variables[c.InstanceGuid] =
@@ -353,7 +357,7 @@ internal sealed class StudyRuntime
                     // solution can be reported. Stale entries from the previous case would
                     // otherwise count as results. _expected now follows the candidate, so the
                     // input check in OnSolutionEnd accepts these values.
-                    _outputs.Clear(); _shapes.Clear(); _expected = new(candidate.Values); _applied = true;
+                    _outputs.Clear(); _shapes.Clear(); _expected = candidate.Values.ToDictionary(x => x.Key, x => x.Value); _applied = true;
                 } catch (Exception ex) { _completion?.TrySetException(ex); }
             });
             return _completion.Task;
@@ -433,7 +437,7 @@ internal sealed class StudyRuntime
                 RhinoDoc.ActiveDoc?.ModelUnitSystem.ToString() ?? "None",
                 (DateTimeOffset.UtcNow - _started).TotalMilliseconds,
                 warnings.Count == 0 ? null : string.Join("; ", warnings),
-                timedOut ? CaseStatus.TimedOut : warnings.Count == 0 ? CaseStatus.Succeeded : CaseStatus.Failed,
+                timedOut ? CaseStatus.TimedOut : warnings.Count == 0 ? CaseStatus.Completed : CaseStatus.Failed,
                 Images: images));
         } catch (Exception ex) { _completion.TrySetException(ex); }
     }
