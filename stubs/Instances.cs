@@ -94,13 +94,13 @@ namespace Grasshopper.Kernel
 
 namespace Grasshopper.GUI
 {
-    /// <summary>The editor window: a canvas showing the active document.</summary>
+    /// <summary>The editor window: a canvas showing one document at a time.</summary>
     public sealed class GH_DocumentEditor : Form
     {
         public GH_DocumentEditor()
         {
             Text = "Grasshopper";
-            ClientSize = new Size(1280, 800);
+            ClientSize = new Size(1500, 900);
             Canvas = new GH_Canvas { Dock = DockStyle.Fill };
             Controls.Add(Canvas);
             Instances.DocumentEditor = this;
@@ -110,11 +110,12 @@ namespace Grasshopper.GUI
 
         public GH_Canvas Canvas { get; }
 
-        /// <summary>Opens a definition into a new document, shows it on the canvas and solves it.</summary>
+        /// <summary>Opens a definition into a new document in place of the shown one, and solves it.</summary>
         public bool ScriptAccess_OpenDocument(string filename)
         {
             var io = new GH_DocumentIO();
             if (!io.Open(filename)) return false;
+            if (Canvas.Document is { } shown) Instances.DocumentServer.RemoveDocument(shown);
             Instances.DocumentServer.AddDocument(io.Document);
             Canvas.Document = io.Document;
             Text = "Grasshopper - " + io.Document.DisplayName;

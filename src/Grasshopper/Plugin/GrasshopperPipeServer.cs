@@ -30,6 +30,9 @@ internal sealed class GrasshopperPipeServer : IDisposable
     private async Task ListenAsync()
     {
         NamedPipeServerStream? server = null;
+        // Shutdown also closes the instance, which ends a wait that ignores its cancellation, as
+        // under Mono.
+        using var closing = _shutdown.Token.Register(() => server?.Dispose());
         while (!_shutdown.IsCancellationRequested)
         {
             try
