@@ -83,7 +83,7 @@ public sealed class CanvasJobTests : IDisposable
     }
 
     [Fact]
-    public void ConnectorButtonFollowsTheStudyAndOpensTheDesktop()
+    public async Task ConnectorButtonFollowsTheStudyAndOpensTheDesktop()
     {
         var slider = new GH_NumberSlider { NickName = "Width" };
         var variable = new SliderVariableComponent();
@@ -102,9 +102,9 @@ public sealed class CanvasJobTests : IDisposable
         Assert.Equal(["This study release supports Windows."], Ui(() => connector.RuntimeMessages(GH_RuntimeMessageLevel.Error)));
 
         var runtime = StudyRuntime.For(document);
-        runtime.BeginAsync(StudyRuntime.OnUi(runtime.Schema).Result.Fingerprint).Wait();
+        await runtime.BeginAsync((await StudyRuntime.OnUi(runtime.Schema)).Fingerprint);
         Assert.True(Ui(() => connector.IsStudyRunning));
-        runtime.EndAsync().Wait();
+        await runtime.EndAsync();
         Ui(() => { connector.Params.Input[1].RemoveAllSources(); document.NewSolution(false); });
         Assert.False(Ui(() => connector.CanOpen));
         Ui(() => { Set(connector.Params.Input[4], new GH_Boolean(false)); ((GH_Param)connector.Params.Input[4]).PersistentData.RemoveAt(0); connector.ExpireSolution(true); });

@@ -56,7 +56,7 @@ public sealed class CanvasRuleTests : IDisposable
     }
 
     [Fact]
-    public void NothingIsEditedWhileAStudyRuns()
+    public async Task NothingIsEditedWhileAStudyRuns()
     {
         var custom = new CustomVariableComponent();
         var output = new StudyOutputComponent();
@@ -69,7 +69,7 @@ public sealed class CanvasRuleTests : IDisposable
             connector.Params.Input[1].AddSource(output.Params.Output[1]);
         }, (custom, 0, 0), (output, 320, 0), (screenshot, 320, 160), (connector, 600, 40));
         var runtime = StudyRuntime.For(document);
-        runtime.BeginAsync(StudyRuntime.OnUi(runtime.Schema).Result.Fingerprint).Wait();
+        await runtime.BeginAsync((await StudyRuntime.OnUi(runtime.Schema)).Fingerprint);
         try
         {
             var bounds = Ui(() => custom.Attributes.Bounds);
@@ -79,7 +79,7 @@ public sealed class CanvasRuleTests : IDisposable
             Assert.Equal((0.3m, false, false), Ui(() => (custom.CurrentValue, custom.CanEdit, screenshot.CanSave)));
             Assert.Empty(Ui(() => document.UndoServer.UndoNames));
         }
-        finally { runtime.EndAsync().Wait(); }
+        finally { await runtime.EndAsync(); }
     }
 
     [Fact]
