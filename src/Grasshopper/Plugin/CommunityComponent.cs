@@ -45,7 +45,7 @@ internal static class CommunityAppearance
         }
         // Each colour pair is light then dark hex without the leading hash; the dark value is used
         // when the skin is dark.
-        Color panel = color("EDF4FA", "171F29"), button = color("F8FBFC", "202D3D");
+        Color button = color("F8FBFC", "202D3D");
         Color accent = color("345F85", "99BFDC"), ink = color("15243D", "ECF3FC");
         Color line = color("BCD1D6", "42566D"), muted = color("577087", "A0B3C9");
         Frame(graphics, bounds, dark, selected, "AltaVex HUB", brandLogo);
