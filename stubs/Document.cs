@@ -43,10 +43,9 @@ namespace Grasshopper.Kernel
     /// <summary>Keeps the names of the undo records objects push.</summary>
     public sealed class GH_UndoServer
     {
-        private readonly List<(string Name, Guid Object)> _records = new();
-        public int UndoCount => _records.Count;
-        public IReadOnlyList<string> UndoNames => _records.Select(r => r.Name).ToList();
-        internal void PushUndoRecord(string name, Guid objectId) => _records.Add((name, objectId));
+        private readonly List<string> _names = new();
+        public IReadOnlyList<string> UndoNames => _names.AsReadOnly();
+        internal void PushUndoRecord(string name) => _names.Add(name);
     }
 
     public sealed class GH_Document : GH_ISerializable, IDisposable
@@ -104,9 +103,6 @@ namespace Grasshopper.Kernel
             if (update) NewSolution(false);
             return true;
         }
-
-        public IGH_DocumentObject FindObject(Guid id, bool topLevelOnly) =>
-            _objects.FirstOrDefault(o => o.InstanceGuid == id) ?? (topLevelOnly ? null : AllParams().FirstOrDefault(p => p.InstanceGuid == id));
 
         private IEnumerable<IGH_Param> AllParams() => _objects.SelectMany(o => o switch
         {

@@ -30,7 +30,6 @@ namespace Grasshopper.Kernel
 
         internal GH_ComponentServer() => Register(typeof(GH_ComponentServer).Assembly, new HostInfo());
 
-        public IEnumerable<GH_AssemblyInfo> Libraries => _libraries.Values;
         public void AddCategoryIcon(string category, Bitmap icon) => _icons[category] = icon;
         public void AddCategoryShortName(string category, string shortName) => _shortNames[category] = shortName;
         public Bitmap GetCategoryIcon(string category) => _icons.TryGetValue(category, out var icon) ? icon : null;

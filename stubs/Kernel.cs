@@ -107,7 +107,7 @@ namespace Grasshopper.Kernel
 
         /// <summary>Asks the canvas to repaint this object.</summary>
         public void OnDisplayExpired(bool redraw) => OnPingDocument()?.OnDisplayExpired();
-        public void RecordUndoEvent(string name) => OnPingDocument()?.UndoServer.PushUndoRecord(name, InstanceGuid);
+        public void RecordUndoEvent(string name) => OnPingDocument()?.UndoServer.PushUndoRecord(name);
 
         public virtual bool AppendMenuItems(ToolStripDropDown menu)
         {
@@ -203,8 +203,7 @@ namespace Grasshopper.Kernel.Parameters
         public GH_ParamAccess Access { get; set; }
         public virtual string TypeName => GetType().Name.Replace("Param_", "");
         internal override IEnumerable<IGH_Param> InputParams => [this];
-        internal IReadOnlyList<Guid> PendingSources => _pendingSources;
-        internal IReadOnlyList<IGH_Goo> Items => _data.AllData(false).ToList();
+        internal IReadOnlyList<IGH_Goo> Items => _data.Items;
 
         /// <summary>Converts an incoming value to this parameter's type, or null when it cannot.</summary>
         protected internal abstract IGH_Goo Convert(IGH_Goo value);
@@ -337,7 +336,6 @@ namespace Grasshopper.Kernel
 {
     public interface IGH_DataAccess
     {
-        int Iteration { get; }
         bool GetData<T>(int index, ref T destination);
         bool GetDataList<T>(int index, List<T> list);
         bool SetData(int index, object data);
@@ -433,7 +431,6 @@ namespace Grasshopper.Kernel
         public abstract class GH_ParamManager(GH_Component owner, List<IGH_Param> list)
         {
             public IGH_Param this[int index] => list[index];
-            public int ParamCount => list.Count;
 
             public int AddParameter(IGH_Param parameter, string name, string nickname, string description, GH_ParamAccess access, IGH_Goo persistent = null)
             {
@@ -469,8 +466,6 @@ namespace Grasshopper.Kernel
         /// <summary>Reads the current iteration's items (the last item repeats for shorter inputs) and appends outputs.</summary>
         private sealed class DataAccess(GH_Component component, int iteration) : IGH_DataAccess
         {
-            public int Iteration => iteration;
-
             public bool GetData<T>(int index, ref T destination)
             {
                 var items = ((GH_Param)component.Params.Input[index]).Items;

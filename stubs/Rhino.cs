@@ -137,15 +137,12 @@ namespace Rhino.FileIO
     {
         internal const string Header = "3dm stand-in model 1";
         private File3dm() { }
-        public UnitSystem ModelUnitSystem { get; private set; }
-        public IReadOnlyList<Guid> ObjectIds { get; private set; } = [];
 
         public static File3dm Read(string path)
         {
             if (!File.Exists(path)) return null;
             var lines = File.ReadAllLines(path);
-            if (lines.Length < 3 || lines[0] != Header || !Enum.TryParse(lines[1].Replace("units=", ""), out UnitSystem units)) return null;
-            return new File3dm { ModelUnitSystem = units, ObjectIds = lines.Skip(3).Select(l => Guid.Parse(l.Substring(7, 36))).ToArray() };
+            return lines.Length >= 3 && lines[0] == Header && Enum.TryParse(lines[1].Replace("units=", ""), out UnitSystem _) ? new File3dm() : null;
         }
 
         public void Dispose() { }
@@ -261,15 +258,14 @@ namespace Rhino.Display
         }
     }
 
-    public sealed class DisplayModeDescription(Guid id, string englishName) : IDisposable
+    public sealed class DisplayModeDescription(Guid id) : IDisposable
     {
         internal static readonly Guid WireframeId = new("1B5D3C47-2C0E-4B0C-9E59-5D0F7A9C2001");
         internal static readonly Guid ShadedId = new("1B5D3C47-2C0E-4B0C-9E59-5D0F7A9C2002");
         public Guid Id => id;
-        public string EnglishName => englishName;
 
         public static DisplayModeDescription GetDisplayMode(Guid id) =>
-            id == WireframeId ? new(id, "Wireframe") : id == ShadedId ? new(id, "Shaded") : null;
+            id == WireframeId || id == ShadedId ? new(id) : null;
 
         public void Dispose() { }
     }
@@ -412,7 +408,6 @@ namespace Rhino.Geometry
         public int C => c;
         public int D => d;
         public bool IsTriangle => c == d;
-        public bool IsQuad => c != d;
     }
 
     public sealed class MeshVertexList : List<Point3f>

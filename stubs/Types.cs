@@ -81,6 +81,6 @@ namespace Grasshopper.Kernel.Data
         public IEnumerable<IGH_Goo> AllData(bool skipNulls) => skipNulls ? _items.Where(item => item is not null) : _items;
         public void Append(T item) => _items.Add(item);
         public void Clear() => _items.Clear();
-        internal T this[int index] => _items[index];
+        internal IReadOnlyList<T> Items => _items;
     }
 }
