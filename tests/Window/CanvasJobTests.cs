@@ -129,36 +129,31 @@ public sealed class CanvasJobTests : IDisposable
     public void RunResultsAnalysisReadsItsFolderOrOpensAChosenRegisteredStudy()
     {
         using var temp = new TempDir();
-        var data = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", temp.Combine("data"));
-        try
-        {
-            var folder = temp.Combine("study");
-            Studies.Write(folder, Studies.Session("Bridge", new StudyVariable("w", "Width", 0, 1, 0.5m)), cases: 1);
-            ProjectLinks.Save(Guid.NewGuid(), "bridge.gh", new StudyProjectLink(Guid.NewGuid(), folder));
-            RunResultsAnalysisComponent given = new(), empty = new(), picker = new();
-            Set(given.Params.Input[0], new GH_String(folder));
-            Set(empty.Params.Input[0], new GH_String(temp.Combine("nothing")));
-            Show(null, (given, 0, 0), (empty, 0, 120), (picker, 0, 240));
-            Assert.Equal(("Ready", "Not ready", "Choose project"), Ui(() => (given.Message, empty.Message, picker.Message)));
+        using var data = new DataHome(temp.Combine("data"));
+        var folder = temp.Combine("study");
+        Studies.Write(folder, Studies.Session("Bridge", new StudyVariable("w", "Width", 0, 1, 0.5m)), cases: 1);
+        ProjectLinks.Save(Guid.NewGuid(), "bridge.gh", new StudyProjectLink(Guid.NewGuid(), folder));
+        RunResultsAnalysisComponent given = new(), empty = new(), picker = new();
+        Set(given.Params.Input[0], new GH_String(folder));
+        Set(empty.Params.Input[0], new GH_String(temp.Combine("nothing")));
+        Show(null, (given, 0, 0), (empty, 0, 120), (picker, 0, 240));
+        Assert.Equal(("Ready", "Not ready", "Choose project"), Ui(() => (given.Message, empty.Message, picker.Message)));
 
-            Assert.Equal("Choose project…", Ui(() => picker.ActionLabel));
-            var bounds = Ui(() => picker.Attributes.Bounds);
-            var button = new PointF(bounds.Left + bounds.Width / 2, bounds.Bottom - 15);
-            Mouse("OnMouseDown", button);
-            MouseAndGo("OnMouseUp", button);
-            var dialog = WaitFor<Form>(f => f.Text == "Choose a AltaVex study");
-            Ui(() =>
-            {
-                var list = dialog.Controls.OfType<ListBox>().Single();
-                Assert.Equal([SavedStudyCatalog.Read(folder).Label], list.Items.Cast<SavedStudyInfo>().Select(s => s.Label));
-                list.SelectedIndex = 0;
-                ((Button)dialog.AcceptButton).PerformClick();
-            });
-            Until(() => Ui(() => picker.Message) == "Open failed");
-            Assert.Equal(["This study release supports Windows."], Ui(() => picker.RuntimeMessages(GH_RuntimeMessageLevel.Error)));
-        }
-        finally { Environment.SetEnvironmentVariable("XDG_DATA_HOME", data); }
+        Assert.Equal("Choose project…", Ui(() => picker.ActionLabel));
+        var bounds = Ui(() => picker.Attributes.Bounds);
+        var button = new PointF(bounds.Left + bounds.Width / 2, bounds.Bottom - 15);
+        Mouse("OnMouseDown", button);
+        MouseAndGo("OnMouseUp", button);
+        var dialog = WaitFor<Form>(f => f.Text == "Choose a AltaVex study");
+        Ui(() =>
+        {
+            var list = dialog.Controls.OfType<ListBox>().Single();
+            Assert.Equal([SavedStudyCatalog.Read(folder).Label], list.Items.Cast<SavedStudyInfo>().Select(s => s.Label));
+            list.SelectedIndex = 0;
+            ((Button)dialog.AcceptButton).PerformClick();
+        });
+        Until(() => Ui(() => picker.Message) == "Open failed");
+        Assert.Equal(["This study release supports Windows."], Ui(() => picker.RuntimeMessages(GH_RuntimeMessageLevel.Error)));
     }
 
     [Fact]
@@ -189,28 +184,23 @@ public sealed class CanvasJobTests : IDisposable
     public void SamplesTileOpensAWorkingCopyOfTheEmbeddedSample()
     {
         using var temp = new TempDir();
-        var data = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", temp.Combine("data"));
+        using var data = new DataHome(temp.Combine("data"));
+        var samples = new SamplesComponent();
+        Show(null, (samples, 200, 100));
+        Click(Center(SamplesAppearance.Button(Ui(() => samples.Attributes.Bounds), 0)));
+        Until(() => Ui(() => samples.Status) == "1 samples available. Choose one to open.");
+        var browser = typeof(SamplesComponent).GetField("_samples", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(samples);
+        var menu = (ContextMenuStrip)browser.GetType().GetField("_menu", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(browser);
+        Assert.Equal(["study-sample.ghx"], Ui(() => menu.Items.Cast<ToolStripItem>().Select(i => i.Text).ToArray()));
+        Ui(() => menu.Items[0].PerformClick());
+        var opened = Ui(() => Canvas.Document);
         try
         {
-            var samples = new SamplesComponent();
-            Show(null, (samples, 200, 100));
-            Click(Center(SamplesAppearance.Button(Ui(() => samples.Attributes.Bounds), 0)));
-            Until(() => Ui(() => samples.Status) == "1 samples available. Choose one to open.");
-            var browser = typeof(SamplesComponent).GetField("_samples", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(samples);
-            var menu = (ContextMenuStrip)browser.GetType().GetField("_menu", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(browser);
-            Assert.Equal(["study-sample.ghx"], Ui(() => menu.Items.Cast<ToolStripItem>().Select(i => i.Text).ToArray()));
-            Ui(() => menu.Items[0].PerformClick());
-            var opened = Ui(() => Canvas.Document);
-            try
-            {
-                Assert.StartsWith("study-sample-", opened.DisplayName);
-                Assert.Equal(20, opened.Objects.Count);
-                Assert.Equal("Opened an editable copy. Your saved work is kept separately.", Ui(() => samples.Status));
-            }
-            finally { File.Delete(opened.FilePath); }
+            Assert.StartsWith("study-sample-", opened.DisplayName);
+            Assert.Equal(20, opened.Objects.Count);
+            Assert.Equal("Opened an editable copy. Your saved work is kept separately.", Ui(() => samples.Status));
         }
-        finally { Environment.SetEnvironmentVariable("XDG_DATA_HOME", data); }
+        finally { File.Delete(opened.FilePath); }
     }
 
     [Fact]

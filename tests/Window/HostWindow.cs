@@ -115,4 +115,12 @@ static class HostWindow
         Assert.True(copy.Read(archive.GetRootNode.FindChunk("Object")));
         return copy;
     }
+
+    /// <summary>Points the host's local application data (project links, samples) at a folder until disposed.</summary>
+    public sealed class DataHome : IDisposable
+    {
+        readonly string _previous = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        public DataHome(string folder) => Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder);
+        public void Dispose() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", _previous);
+    }
 }
