@@ -201,6 +201,12 @@ public sealed class CanvasJobTests : IDisposable
             Assert.Equal("Opened an editable copy. Your saved work is kept separately.", Ui(() => samples.Status));
         }
         finally { File.Delete(opened.FilePath); }
+        // A sample the editor cannot open is reported, and its working copy is removed.
+        var mine = Directory.CreateDirectory(temp.Combine("mine")).FullName;
+        File.WriteAllText(Path.Combine(mine, "broken.gh"), "not a definition");
+        Ui(() => { var chooser = (SampleBrowser)browser; chooser.FolderOverride = mine; chooser.Toggle(); chooser.Choose(0); });
+        Assert.Equal(("Could not open the sample. Check its format and required plugins.", true), Ui(() => (samples.Status, samples.Failed)));
+        Assert.Empty(Directory.GetFiles(Path.GetDirectoryName(opened.FilePath)!, "broken-*"));
     }
 
     [Fact]

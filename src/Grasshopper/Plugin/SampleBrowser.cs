@@ -62,7 +62,7 @@ sealed class SampleBrowser(GH_Component owner, Action<string, bool> notice, Func
   // A working copy is opened instead of the sample, so edits never touch the library file.
   try{path=SampleLibrary.WorkingCopy(sample.Path);if(!global::Grasshopper.Instances.DocumentEditor.ScriptAccess_OpenDocument(path))throw new InvalidDataException("Could not open the sample. Check its format and required plugins.");
    uk("Opened an editable copy. Your saved work is kept separately.",false);}
-  catch(Exception x)when(x is IOException or UnauthorizedAccessException or InvalidOperationException)
+  catch(Exception x)when(x is IOException or UnauthorizedAccessException or InvalidOperationException or InvalidDataException)
   {
    // A copy that fails to open is deleted; a failed delete is ignored so the first error is the
    // one reported.
