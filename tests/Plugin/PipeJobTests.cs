@@ -1,8 +1,10 @@
 using GH_IO.Serialization;
 using Rhino.FileIO;
+using Telretec.AltaVex.Application;
 using Telretec.AltaVex.Domain;
 using Telretec.AltaVex.Grasshopper.Plugin;
 using Telretec.AltaVex.Protocol;
+using Telretec.AltaVex.Tests.Core;
 using Xunit;
 
 namespace Telretec.AltaVex.Tests.Plugin;
@@ -46,6 +48,11 @@ public sealed class PipeJobTests : IDisposable
         await Assert.ThrowsAsync<InvalidOperationException>(() =>
             _host.Pipe.BindProjectAsync(new StudyProjectBinding(other, "stale"), _host.Token));
         Assert.Equal(project, _host.Ui(() => _host.Connector.Project));
+        // A study saved in the linked folder, with its baseline copy, is verified as the previous model.
+        var linked = await _host.Pipe.GetStudySchemaAsync(_host.Token);
+        Studies.Write(project.Folder, new StudySession(2, Guid.NewGuid(), linked, new StudyOptions()));
+        await _host.Pipe.PrepareCompletionAsync(new StudyCompletionRequest(project.Folder, linked.Fingerprint, ClosingHost: false, Baseline: true), _host.Token);
+        Assert.Equal(linked.Fingerprint, (await _host.Pipe.GetStudySchemaAsync(_host.Token)).VerifiedPreviousFingerprint);
     }
 
     [Fact]

@@ -109,8 +109,7 @@ internal sealed class StudyRuntime
             var parts = previous?.Schema.ModelParts;
             if (parts == null || parts.Count != current.Count ||
                 previous.Schema.Project?.ProjectId != link.ProjectId ||
-                StudyCompatibility.Hash("study-model-v4\n" + JsonSerializer.Serialize(parts.OrderBy(p => p.Key, StringComparer.Ordinal)
-                    .Select(p => new { p.Key, p.Hash }))) != previous.Schema.Fingerprint) return null;
+                ModelHash(parts) != previous.Schema.Fingerprint) return null;
             var archive = new GH_Archive();
             if (!archive.ReadFromFile(Path.Combine(StudyPaths.Baseline(link.Folder), "definition.gh"))) return null;
             var document = System.Xml.Linq.XDocument.Parse(archive.Serialize_Xml());
