@@ -164,7 +164,10 @@ internal sealed class DocumentRuntime : IDisposable
 
     private void OnSolutionEnd(object? sender, GH_SolutionEventArgs args)
     {
-        if (_activeRequest is null || _completion is null)
+        // The pipe thread clears these fields when the request ends, so each is read once.
+        var request = _activeRequest;
+        var completion = _completion;
+        if (request is null || completion is null)
         {
             return;
         }
@@ -206,9 +209,9 @@ internal sealed class DocumentRuntime : IDisposable
         var status = uncaptured.Length == 0 ? EvaluationStatus.Completed : EvaluationStatus.Failed;
         var message = uncaptured.Length == 0 ? null : "No value was captured for: " + string.Join(", ", uncaptured) + ".";
 
-        _completion.TrySetResult(new EvaluationResultMessage(
-            _activeRequest.ExperimentId,
-            _activeRequest.CandidateId,
+        completion.TrySetResult(new EvaluationResultMessage(
+            request.ExperimentId,
+            request.CandidateId,
             objectives,
             constraints,
             status,
