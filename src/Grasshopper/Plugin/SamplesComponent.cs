@@ -58,7 +58,7 @@ sealed class SamplesAttributes(SamplesComponent owner):GH_ComponentAttributes(ow
  /// </summary>
  protected override void Layout(){Bounds=new RectangleF(Pivot.X-123f,Pivot.Y-26f,246f,215f);m_innerBounds=Bounds;}
  protected override void Render(GH_Canvas canvas,Graphics graphics,GH_CanvasChannel channel)
- { if(channel!=GH_CanvasChannel.Wires)return; SamplesAppearance.Draw(graphics,Bounds,GH_Skin.palette_normal_standard.Fill.GetBrightness()<0.45f,Selected,owner.Locked,_hover,owner.Status,owner.Failed,ComponentIcons.Get("logo")); }
+ { if(channel!=GH_CanvasChannel.Objects)return; SamplesAppearance.Draw(graphics,Bounds,GH_Skin.palette_normal_standard.Fill.GetBrightness()<0.45f,Selected,owner.Locked,_hover,owner.Status,owner.Failed,ComponentIcons.Get("logo")); }
  /// <summary>
  /// The hovered button is -1 when the pointer is over neither; the canvas redraws only when it
  /// changes.
