@@ -44,7 +44,7 @@ internal sealed class DesktopDownloadController {
         DesktopRelease release;
         Version latest;
         try {
-            Update(new DesktopDownloadState("Checking AltaVex…", true, null));
+            Update(new DesktopDownloadState("Checking AltaVex…", false, null));
             release = await DesktopUpdate.GetLatestRelease(client, cancel);
             latest = new Version(release.Version);
         } catch (OperationCanceledException) when (cancel.IsCancellationRequested) {
@@ -59,8 +59,12 @@ internal sealed class DesktopDownloadController {
             if (ReferenceEquals(_operation, operation)) _operation = null;
             operation.Dispose();
         }
+        // The installed desktop's version is compared, and the plug-in's only when none is found.
         // An equal version counts as up to date, so nothing is downloaded.
-        if (latest <= fallback) {
+        string? installedPath = _findPath();
+        if (Directory.Exists(installedPath)) installedPath = DesktopInstallation.ExecutablePath(installedPath!);
+        var installed = File.Exists(installedPath) ? ReleaseService.InstalledVersion(installedPath!) : null;
+        if (latest <= (installed ?? fallback)) {
             UpdateAvailable = false;
             SetStatus("AltaVex and examples are up to date.");
             return;
