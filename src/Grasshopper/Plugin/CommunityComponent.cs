@@ -123,12 +123,12 @@ internal static class CommunityAppearance
         }
         RectangleF logoBounds = new(bounds.Left + 16f, bounds.Top + 19f, 25f, 25f);
         if (brandLogo is not null) graphics.DrawImage(brandLogo, logoBounds);
-        using Font small = new("Consolas", 10f, FontStyle.Bold, GraphicsUnit.Point);
+        using Font titleFont = new("Consolas", 10f, FontStyle.Bold, GraphicsUnit.Point);
         using Font header = new("Consolas", 6.5f, FontStyle.Bold, GraphicsUnit.Point);
         using SolidBrush inkBrush = new(ink);
         using SolidBrush mutedBrush = new(muted);
         graphics.DrawString("TELRETEC", header, mutedBrush, bounds.Left + 53, bounds.Top + 14);
-        graphics.DrawString(title, small, inkBrush, bounds.Left + 53, bounds.Top + 31);
+        graphics.DrawString(title, titleFont, inkBrush, bounds.Left + 53, bounds.Top + 31);
         using Pen divider = new(line, 1);
         graphics.DrawLine(divider, bounds.Left + 13, bounds.Top + 59,
             bounds.Right - 13, bounds.Top + 59);

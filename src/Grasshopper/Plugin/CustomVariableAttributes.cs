@@ -11,7 +11,7 @@ namespace Telretec.AltaVex.Grasshopper.Plugin;
 internal sealed partial class CustomVariableAttributes : GH_ComponentAttributes
 {
     /// <summary>
-    /// Assigned outside this part of the class; every member below reads it without a null check.
+    /// Set by the constructor; every member below reads it without a null check.
     /// </summary>
     private CustomVariableComponent _component;
     RectangleF _footer, _rail, _edit, _title;
@@ -58,17 +58,17 @@ internal sealed partial class CustomVariableAttributes : GH_ComponentAttributes
         }
         // Draw the standard component capsule, then the header and the value footer.
         RenderComponentCapsule(canvas, graphics, true, false, false, true, true, false);
-        var g = CustomVariablePalette.ForBackground(GH_Skin.palette_normal_standard.Fill);
+        var palette = CustomVariablePalette.ForBackground(GH_Skin.palette_normal_standard.Fill);
         using var small = new Font("Segoe UI", 6.5f);
         using var title = new Font("Segoe UI", 9f, FontStyle.Bold);
-        using var mutedBrush = new SolidBrush(g.Muted);
-        using var textBrush = new SolidBrush(g.Text);
+        using var mutedBrush = new SolidBrush(palette.Muted);
+        using var textBrush = new SolidBrush(palette.Text);
         using var trim = new StringFormat { Trimming = StringTrimming.EllipsisCharacter, FormatFlags = StringFormatFlags.NoWrap };
         graphics.DrawImage(ComponentIcons.Get("custom-variable"), new RectangleF(_title.Left, _title.Top + 3, 24, 24));
         var headerText = new RectangleF(_title.Left + 28, _title.Top, Math.Max(1, _title.Width - 28), _title.Height);
         graphics.DrawString("NEXO CUSTOM", small, mutedBrush, headerText, trim);
         graphics.DrawString(_component.VariableName, title, textBrush, new RectangleF(headerText.Left, _title.Top + 15, headerText.Width, 22), trim);
-        CustomVariableAppearance.DrawFooter(graphics, _footer, _component.CurrentValue, _component.UnitText, _component.CurrentIndex, _component.ValueCount, _component.CanEdit, g);
+        CustomVariableAppearance.DrawFooter(graphics, _footer, _component.CurrentValue, _component.UnitText, _component.CurrentIndex, _component.ValueCount, _component.CanEdit, palette);
     }
 
     void Select(GH_CanvasMouseEvent e)

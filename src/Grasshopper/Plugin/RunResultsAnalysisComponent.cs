@@ -92,8 +92,7 @@ public sealed class RunResultsAnalysisComponent : NexoComponent
             Message = "Opening analysis";
         }
         catch (Exception ex) { Message = "Open failed"; AddRuntimeMessage(GH_RuntimeMessageLevel.Error, ex.Message); }
-        global::Grasshopper.GUI.Canvas.GH_Canvas? canvas = global::Grasshopper.Instances.ActiveCanvas;
-        canvas?.Invalidate();
+        global::Grasshopper.Instances.ActiveCanvas?.Invalidate();
     }
 
     private static string? ChooseProject()
@@ -140,12 +139,12 @@ public sealed class RunResultsAnalysisComponent : NexoComponent
 
 internal sealed partial class RunResultsAnalysisAttributes : global::Grasshopper.Kernel.Attributes.GH_ComponentAttributes
 {
-    private RunResultsAnalysisComponent ui;
+    private RunResultsAnalysisComponent _component;
     private RectangleF _button;
     private bool _captured;
     private bool _pressed;
 
-    public RunResultsAnalysisAttributes(RunResultsAnalysisComponent owner) : base(owner) => ui = owner;
+    public RunResultsAnalysisAttributes(RunResultsAnalysisComponent owner) : base(owner) => _component = owner;
 
     /// <summary>
     /// Adds a 28-unit strip under the standard layout for a 22-high button inset by 4 on each side.
@@ -163,13 +162,13 @@ internal sealed partial class RunResultsAnalysisAttributes : global::Grasshopper
     {
         base.Render(canvas, graphics, channel);
         if (channel != GH_CanvasChannel.Objects) return;
-        using GH_Capsule button = GH_Capsule.CreateTextCapsule(_button, _button, GH_Palette.Normal, ui.ActionLabel, 2, 0);
-        button.Render(graphics, Selected, !ui.CanRun, false);
+        using GH_Capsule button = GH_Capsule.CreateTextCapsule(_button, _button, GH_Palette.Normal, _component.ActionLabel, 2, 0);
+        button.Render(graphics, Selected, !_component.CanRun, false);
     }
 
     public override GH_ObjectResponse RespondToMouseDown(GH_Canvas sender, GH_CanvasMouseEvent e)
     {
-        if (e.Button != System.Windows.Forms.MouseButtons.Left || !ui.CanRun || !_button.Contains(e.CanvasLocation))
+        if (e.Button != System.Windows.Forms.MouseButtons.Left || !_component.CanRun || !_button.Contains(e.CanvasLocation))
             return base.RespondToMouseDown(sender, e);
         // The press is captured so that a drag off the button and back is followed until release.
         _captured = _pressed = true;
@@ -188,7 +187,7 @@ internal sealed partial class RunResultsAnalysisAttributes : global::Grasshopper
         if (!_captured) return base.RespondToMouseUp(sender, e);
         // It fires only when released over the button, and CanRun is checked again because it may
         // have changed during the drag.
-        bool fire = _pressed && e.Button == System.Windows.Forms.MouseButtons.Left && ui.CanRun;
-        _captured = _pressed = false; sender.Refresh(); if (fire) ui.OpenAnalysis(); return GH_ObjectResponse.Release;
+        bool fire = _pressed && e.Button == System.Windows.Forms.MouseButtons.Left && _component.CanRun;
+        _captured = _pressed = false; sender.Refresh(); if (fire) _component.OpenAnalysis(); return GH_ObjectResponse.Release;
     }
 }
