@@ -11,11 +11,11 @@ namespace Telretec.AltaVex.Grasshopper;
 /// connection state carries between calls.
 /// </summary>
 public sealed class GrasshopperNamedPipeConnector(
-    string pipeName = "telretec.altavex.grasshopper.v1",
+    string pipeName = ConnectorProtocol.DefaultPipeName,
     TimeSpan? connectTimeout = null,
     TimeSpan? evaluationTimeout = null) : IEvaluationConnector, IStudyConnector, IStudyCompletionHost, IStudyProjectHost
 {
-    private string pipeName = pipeName;
+    private readonly string _pipeName = pipeName;
     private readonly TimeSpan _connectTimeout = connectTimeout ?? TimeSpan.FromSeconds(3);
     /// <summary>
     /// Candidate evaluation gets a far longer budget than schema or heartbeat calls, which use the
@@ -52,7 +52,7 @@ public sealed class GrasshopperNamedPipeConnector(
     {
         using var timeoutSource = CancellationTokenSource.CreateLinkedTokenSource(token);
         timeoutSource.CancelAfter(timeout);
-        using var client = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
+        using var client = new NamedPipeClientStream(".", _pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
         // Connecting gets its own shorter budget linked to the overall one, so a missing host
         // fails within the connect timeout even when the overall budget is infinite.
         using var connectBudget = CancellationTokenSource.CreateLinkedTokenSource(timeoutSource.Token);
@@ -79,7 +79,7 @@ public sealed class GrasshopperNamedPipeConnector(
     {
         using var timeoutSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         timeoutSource.CancelAfter(timeout);
-        using var client = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
+        using var client = new NamedPipeClientStream(".", _pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
         // Unlike the study path, connecting here draws on the whole request budget, so schema and
         // heartbeat calls share the connect timeout between connecting and the round trip.
         await client.ConnectAsync(timeoutSource.Token);

@@ -103,7 +103,7 @@ internal sealed class DocumentRuntime : IDisposable
         var variables = _variables.Values.OrderBy(x => x.Key).ToArray();
         var responses = _responses.Values.OrderBy(x => x.Key).ToArray();
         return new ConnectorSchemaMessage(
-            "1.0",
+            ConnectorProtocol.Version,
             "0.1.0",
             WorkerId,
             _document.DisplayName,

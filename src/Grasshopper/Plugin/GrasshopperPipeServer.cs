@@ -40,7 +40,7 @@ internal sealed class GrasshopperPipeServer : IDisposable
                 // The pipe name is fixed rather than per document and allows only one instance, so
                 // a second document's server cannot create the pipe while one is listening.
                 server ??= new NamedPipeServerStream(
-                    "telretec.altavex.grasshopper.v1",
+                    ConnectorProtocol.DefaultPipeName,
                     PipeDirection.InOut,
                     maxNumberOfServerInstances: 1,
                     PipeTransmissionMode.Byte,
