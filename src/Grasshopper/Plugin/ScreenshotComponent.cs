@@ -89,9 +89,7 @@ public sealed class ScreenshotComponent : NexoComponent
             AddRuntimeMessage(GH_RuntimeMessageLevel.Error, exc.Message);
             // A failed save has no solve to show its error, so the canvas is invalidated to
             // display it.
-            GH_Canvas canvas = Instances.ActiveCanvas!;
-            Control host = canvas is null ? null : (Control)canvas;
-            host?.Invalidate();
+            Instances.ActiveCanvas?.Invalidate();
         }
     }
 
@@ -104,8 +102,8 @@ public sealed class ScreenshotComponent : NexoComponent
     {
         ValidateSaved();
         var v = _view;
-        var doc = RhinoDoc.ActiveDoc?.Views.ActiveView ?? throw new InvalidOperationException("Rhino viewport is unavailable for capture.");
-        var viewport = doc.ActiveViewport;
+        var rhinoView = RhinoDoc.ActiveDoc?.Views.ActiveView ?? throw new InvalidOperationException("Rhino viewport is unavailable for capture.");
+        var viewport = rhinoView.ActiveViewport;
         // The current projection, display mode and target are kept so the finally block can
         // restore the user's view after the capture, whether it succeeds or fails.
         using var original = new ViewportInfo(viewport);
@@ -134,14 +132,14 @@ public sealed class ScreenshotComponent : NexoComponent
             viewport.SetCameraTarget(new Point3d(v.Target[0], v.Target[1], v.Target[2]), false);
             viewport.DisplayMode = mode;
             var capture = new ViewCapture { Width = v.Width, Height = v.Height, ScaleScreenItems = false, DrawGrid = v.Grid, DrawGridAxes = v.GridAxes, DrawAxes = v.Axes };
-            using var bitmap = capture.CaptureToBitmap(doc) ?? throw new InvalidOperationException("Rhino could not capture the viewport.");
+            using var bitmap = capture.CaptureToBitmap(rhinoView) ?? throw new InvalidOperationException("Rhino could not capture the viewport.");
             using var stream = new MemoryStream(); bitmap.Save(stream, ImageFormat.Png);
             // The limit is 4194304 bytes, which is 4 × 1024 × 1024 and so exactly 4 MB of PNG
             // data.
             if (stream.Length > 4194304) throw new InvalidOperationException("Screenshot exceeds 4 MB. Lower the image dimensions.");
             return new(InstanceGuid.ToString("N"), _name, stream.ToArray());
         }
-        finally { viewport.SetViewProjection(original, false); viewport.SetCameraTarget(originalTarget, false); viewport.DisplayMode = originalMode; doc.Redraw(); }
+        finally { viewport.SetViewProjection(original, false); viewport.SetCameraTarget(originalTarget, false); viewport.DisplayMode = originalMode; rhinoView.Redraw(); }
     }
     public override bool Write(GH_IO.Serialization.GH_IWriter writer)
     {

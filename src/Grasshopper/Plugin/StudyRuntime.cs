@@ -379,16 +379,16 @@ internal sealed class StudyRuntime
 
     private IEnumerable<IGH_ActiveObject> EvaluationObjects()
     {
-        var pending = new Stack<IGH_ActiveObject>(ActiveVariables.Select(v => (IGH_ActiveObject)v.Component)
-            .Concat(ActiveOutputs.Select(v => (IGH_ActiveObject)v.Component))
-            .Concat(ActiveShapes.Select(v => (IGH_ActiveObject)v.Component)));
+        var pending = new Stack<IGH_ActiveObject>(ActiveVariables.Select(v => v.Component)
+            .Concat(ActiveOutputs.Select(v => v.Component))
+            .Concat(ActiveShapes.Select(v => v.Component)));
         var seen = new HashSet<Guid>();
         // The walk goes upstream only, from the study components through their input sources. Only
         // objects that can affect the connected outputs end up in the fingerprint and warnings,
         // and the seen set stops the walk from repeating on shared or cyclic sources.
-        while (pending.TryPop(out var first)) if (seen.Add(first.InstanceGuid)) {
-            yield return first;
-            foreach (var parameter in first is GH_Component c ? c.Params.Input.Cast<IGH_Param>() : first is IGH_Param p ? new[]{p} : Array.Empty<IGH_Param>())
+        while (pending.TryPop(out var current)) if (seen.Add(current.InstanceGuid)) {
+            yield return current;
+            foreach (var parameter in current is GH_Component c ? c.Params.Input.Cast<IGH_Param>() : current is IGH_Param p ? new[]{p} : Array.Empty<IGH_Param>())
             foreach (var source in parameter.Sources) if (source.Attributes.GetTopLevel.DocObject is IGH_ActiveObject next) pending.Push(next);
         }
     }
@@ -465,7 +465,7 @@ internal sealed class StudyRuntime
             throw new InvalidOperationException("Close other Rhino and Grasshopper documents before using automatic Rhino closure.");
         if (!Path.IsPathFullyQualified(request.ResultsFolder) || !File.Exists(Path.Combine(request.ResultsFolder, "study.json")))
             throw new ArgumentException("A saved local study folder is required.");
-        var folder = Path.Combine(request.ResultsFolder, "model-backups", request.Baseline ? "baseline" : "completion");
+        var folder = Path.Combine(request.ResultsFolder, StudyPaths.BackupDirectory, request.Baseline ? "baseline" : "completion");
         Directory.CreateDirectory(folder);
         var modelPath = Path.Combine(folder, "model.3dm");
         var definitionPath = Path.Combine(folder, "definition.gh");
