@@ -39,7 +39,7 @@ internal sealed class DesktopDownloadController {
         var operation = new CancellationTokenSource();
         _operation = operation;
         var cancel = operation.Token;
-        var fallback = new Version(typeof(DesktopDownloadController).Assembly.GetName().Version?.ToString() ?? "0.0.0.0");
+        var fallback = typeof(DesktopDownloadController).Assembly.GetName().Version ?? new Version(0, 0, 0, 0);
         using var client = _createClient?.Invoke() ?? new HttpClient(DesktopServices.CreateProxyHandler()) { Timeout = TimeSpan.FromMinutes(15) };
         DesktopRelease release;
         Version latest;

@@ -48,8 +48,8 @@ internal static class DesktopInstallation
         var stage = Path.Combine(root, ".install-" + Guid.NewGuid().ToString("N"));
         var backup = Path.Combine(root, ".previous-" + Guid.NewGuid().ToString("N"));
         var zip = stage + ".zip";
-        var prefs = Path.Combine(root, "installation.json");
-        var temporaryPrefs = stage + ".json";
+        var registrationFile = Path.Combine(root, "installation.json");
+        var temporaryRegistration = stage + ".json";
         var oldMoved = false;
         var installed = false;
         try
@@ -146,7 +146,7 @@ internal static class DesktopInstallation
             {
                 Executable = Path.Combine(app, Executable), Version = release.Version.ToString()
             });
-            File.WriteAllText(temporaryPrefs, registration);
+            File.WriteAllText(temporaryRegistration, registration);
             // Order matters: the old App folder is parked as a backup before the staged folder
             // takes its name, and the flags record how far the swap got so the catch block can
             // undo exactly those steps.
@@ -155,7 +155,7 @@ internal static class DesktopInstallation
             installed = true;
             // The registration is replaced last, so it only ever points at an App folder that was
             // fully moved into place.
-            File.Move(temporaryPrefs, prefs, true);
+            File.Move(temporaryRegistration, registrationFile, true);
         }
         catch
         {
@@ -169,7 +169,7 @@ internal static class DesktopInstallation
         {
             // Stage is normally gone after a successful move, so this cleans up only what a
             // failure left behind.
-            TryDelete(stage); TryDelete(zip); TryDelete(temporaryPrefs);
+            TryDelete(stage); TryDelete(zip); TryDelete(temporaryRegistration);
         }
         // The backup is removed only after success; a failed delete leaves a stray ".previous-"
         // folder but does not fail the install.

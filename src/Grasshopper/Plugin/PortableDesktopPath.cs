@@ -16,6 +16,6 @@ internal static class PortableDesktopPath
         // GetFullPath first, so a relative plug-in path still yields a directory; the executable
         // is expected in a "Desktop" subfolder beside the DLL.
         var pluginDir = Path.GetDirectoryName(Path.GetFullPath(pluginFile))!;
-        return Path.Combine(pluginDir, "Desktop", "Telretec.AltaVex.Desktop.exe");
+        return Path.Combine(pluginDir, "Desktop", DesktopInstallation.Executable);
     }
 }

@@ -32,7 +32,7 @@ internal static class SampleLibrary
         // Without a plugin folder the shared install lock is held with FileShare.None for the
         // whole resolve, so concurrent syncs of the shared folder are serialized.
         if (pluginFolder == null) Directory.CreateDirectory(DesktopInstallation.Root);
-        using var lifecycle = pluginFolder == null
+        using var installLock = pluginFolder == null
             ? new FileStream(Path.Combine(DesktopInstallation.Root, "install.lock"),
                 FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None)
             : null;
@@ -65,7 +65,7 @@ internal static class SampleLibrary
                     .Where(path => IsSample(path) || Path.GetFileName(path) == "README.md")
                     .Where(path => (File.GetAttributes(path) & FileAttributes.ReparsePoint) == 0)
                     .Order(StringComparer.Ordinal).ToArray();
-                Sync(folder, sampleVersion.ToString(), files.Select(Path.GetFileName).Cast<string>().ToArray(),
+                Sync(folder, sampleVersion.ToString(), files.Select(Path.GetFileName).ToArray(),
                     name => File.OpenRead(Path.Combine(desktopFolder, name)));
                 return folder;
             }
@@ -105,9 +105,9 @@ internal static class SampleLibrary
             return;
         // Only files the previous catalog recorded are removed, so files the user added themselves
         // are kept.
-        foreach (var old2 in old?.Files ?? [])
-            if (ValidName(old2) && !resources.Contains(old2, StringComparer.Ordinal))
-                File.Delete(Path.Combine(folder, old2));
+        foreach (var oldFile in old?.Files ?? [])
+            if (ValidName(oldFile) && !resources.Contains(oldFile, StringComparer.Ordinal))
+                File.Delete(Path.Combine(folder, oldFile));
         foreach (var name in resources)
         {
             var outputPath = Path.Combine(folder, name);
