@@ -11,19 +11,19 @@ public sealed class StudyCompletion
         StudyValidation.Options(session.Options);
         // State is compared as an exact, case-sensitive string.
         if (session.State != "Completed") throw new InvalidOperationException("Completion actions require a fully completed study.");
-        var o = session.Options.Completion ?? new StudyCompletionOptions();
+        var options = session.Options.Completion ?? new StudyCompletionOptions();
         // Closing Rhino or shutting down is refused when any case failed, so the results stay open
         // for review.
-        if (session.Failed > 0 && (o.Action is CompletionAction.CloseRhino or CompletionAction.ShutdownWindows))
+        if (session.Failed > 0 && (options.Action is CompletionAction.CloseRhino or CompletionAction.ShutdownWindows))
             throw new InvalidOperationException("Some cases failed. Automatic Rhino closure and shutdown were skipped; review the results.");
         StudyCompletionReady? ready = null;
         // Saving is told whether the host will close, and ready stays null when saving is off.
-        if (o.SaveModels) ready = await _actions.SaveModelsAsync(folder, session.Schema.Fingerprint, o.Action is CompletionAction.CloseRhino or CompletionAction.ShutdownWindows, token);
+        if (options.SaveModels) ready = await _actions.SaveModelsAsync(folder, session.Schema.Fingerprint, options.Action is CompletionAction.CloseRhino or CompletionAction.ShutdownWindows, token);
         token.ThrowIfCancellationRequested();
-        if (o.Action == CompletionAction.KeepOpen) return;
+        if (options.Action == CompletionAction.KeepOpen) return;
         // The 30-second countdown runs only for actions other than keeping the window open.
         await countdown(30, token); token.ThrowIfCancellationRequested();
-        if (o.Action is CompletionAction.CloseRhino or CompletionAction.ShutdownWindows)
+        if (options.Action is CompletionAction.CloseRhino or CompletionAction.ShutdownWindows)
         {
             // Closing needs a positive host process id from the save step, so close actions fail
             // when models were not saved.
@@ -32,6 +32,6 @@ public sealed class StudyCompletion
         }
         token.ThrowIfCancellationRequested();
         // Shutdown runs only after the host has been closed.
-        if (o.Action == CompletionAction.ShutdownWindows) await _actions.ShutdownAsync(token);
+        if (options.Action == CompletionAction.ShutdownWindows) await _actions.ShutdownAsync(token);
     }
 }

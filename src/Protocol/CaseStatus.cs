@@ -1,7 +1,4 @@
 using System.Text.Json.Serialization;
-using DomainEvaluationStatus = Telretec.AltaVex.Domain.EvaluationStatus;
-using DomainObjectiveDirection = Telretec.AltaVex.Domain.ObjectiveDirection;
-using DomainVariableType = Telretec.AltaVex.Domain.VariableType;
 
 namespace Telretec.AltaVex.Protocol;
 

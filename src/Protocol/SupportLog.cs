@@ -131,8 +131,7 @@ public sealed class SupportLog
         const int TargetBytes = 2 * 1024 * 1024;
         if (stream.Length <= MaxBytes) return;
 
-        var startPosition = stream.Length - TargetBytes;
-        stream.Position = startPosition;
+        stream.Position = stream.Length - TargetBytes;
         // Skips forward past the next newline so the retained tail starts on a whole entry.
         while (stream.Position < stream.Length && stream.ReadByte() != '\n') { }
         var retainedLength = stream.Length - stream.Position;
